@@ -1,5 +1,5 @@
 # Builds a Release DriftSetup.exe with the browser's build packed inside it as "payload.zip".
-# Usage: pwsh tools/build-installer.ps1 <folder of the browser's build, the one that holds Drift.exe>
+# Usage: pwsh tools/build-installer.ps1 <folder of the browser's build, the one that holds the browser's executable>
 param([Parameter(Mandatory = $true)][string]$BuildDir)
 $ErrorActionPreference = 'Stop'
 # MSBuild reads a relative PayloadDir from the project's folder, so the path is made absolute here.
