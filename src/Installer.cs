@@ -160,13 +160,15 @@ namespace DriftSetup
         void CloseRunningDrift()
         {
             // Only copies whose executable lives under TargetDir are closed; Drift installed
-            // elsewhere is left alone. Each gets 6 s to exit cleanly before being killed.
+            // elsewhere is left alone. Each gets 6 s to exit cleanly before being killed. The
+            // trailing separator keeps a sibling such as "...\Drift2" out, as in Extract.
+            string root = Path.GetFullPath(TargetDir) + Path.DirectorySeparatorChar;
             foreach (var p in Process.GetProcessesByName(AppName))
             {
                 try
                 {
                     var path = p.MainModule?.FileName ?? "";
-                    if (!path.StartsWith(TargetDir, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
                     p.CloseMainWindow();
                     if (!p.WaitForExit(6000)) p.Kill();
                 }
