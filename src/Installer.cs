@@ -142,7 +142,8 @@ namespace DriftSetup
                   || host == "dotnetcli.blob.core.windows.net" || host.EndsWith(".dot.net")))
                 throw new InvalidOperationException("Unexpected download source: " + host);
             using (var fs = File.Create(file))
-                await resp.Content.CopyToAsync(fs);
+            using (var body = await resp.Content.ReadAsStreamAsync())
+                await body.CopyToAsync(fs, 81920, ct);
             return file;
         }
 
