@@ -35,7 +35,7 @@ namespace DriftSetup
                     if (args.Contains("/relaunch"))
                     {
                         // A relaunch failure is ignored so a finished install still exits with 0.
-                        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(inst.ExePath) { UseShellExecute = true, WorkingDirectory = inst.TargetDir }); } catch { }
+                        try { inst.Launch(); } catch { }
                     }
                     Shutdown(0);
                 }

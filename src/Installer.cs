@@ -337,6 +337,10 @@ namespace DriftSetup
             catch { }
         }
 
+        /// <summary>Starts the installed browser from its own folder.</summary>
+        public void Launch() =>
+            Process.Start(new ProcessStartInfo(ExePath) { UseShellExecute = true, WorkingDirectory = TargetDir });
+
         /// <summary>Windows 10/11 choose the default browser through Settings. Send the user there.</summary>
         public static void OpenDefaultAppsSettings()
         {

@@ -55,7 +55,7 @@ namespace DriftSetup
         void Start_Click(object sender, RoutedEventArgs e)
         {
             // As App's /relaunch: a failure to start is ignored.
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(inst.ExePath) { UseShellExecute = true, WorkingDirectory = inst.TargetDir }); } catch { }
+            try { inst.Launch(); } catch { }
         }
 
         void Default_Click(object sender, RoutedEventArgs e) => Installer.OpenDefaultAppsSettings();
