@@ -179,8 +179,7 @@ namespace DriftSetup
 
         void Extract(CancellationToken ct)
         {
-            Assembly me = Assembly.GetExecutingAssembly();
-            using var zs = me.GetManifestResourceStream("payload.zip")
+            using var zs = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")
                 ?? throw new InvalidOperationException(
                     "This installer is missing Drift's files. Build it with tools\\build-installer.ps1.");
 
