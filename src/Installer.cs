@@ -319,7 +319,7 @@ namespace DriftSetup
             // The value must point at the Capabilities key written above. Its name, AppName, is
             // what "registeredAppUser=Drift" looks up.
             using (var reg = Registry.CurrentUser.CreateSubKey(@"Software\RegisteredApplications")!)
-                reg.SetValue(AppName, @"Software\Clients\StartMenuInternet\Drift\Capabilities");
+                reg.SetValue(AppName, ClientKey + @"\Capabilities");
         }
 
         static void AskForSetup()
